@@ -96,7 +96,7 @@ public class InstallClass
 					p.StartInfo.FileName = sourceDirectory + "\\WorkflowConfig.exe";
 					p.StartInfo.Arguments="uninstall";
 					p.Exited+=new EventHandler(p_Exited);
-					this.f_debug("Installer Uninstall start process: " + p.StartInfo.FileName + "\\WorkflowConfig.exe " + p.StartInfo.Arguments);
+					this.f_debug("Installer Uninstall start process: " + p.StartInfo.FileName + " " + p.StartInfo.Arguments);
 					p.Start();
 					this.f_debug("Installer Uninstall wait for workflowconfig");    
                     // Polls until the Exited handler sets the flag; there is no timeout, so a tool
