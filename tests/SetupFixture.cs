@@ -25,8 +25,7 @@ namespace Setup.Tests
 	{
 		public SetupFixture()
 		{
-			string registry = Path.Combine(Path.GetTempPath(), "amsetup-registry-" + Guid.NewGuid().ToString("N"));
-			Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", registry);
+			Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(Path.GetTempPath(), "amsetup-registry"));
 		}
 	}
 
@@ -101,6 +100,7 @@ namespace Setup.Tests
 					error = ex;
 				}
 			});
+			thread.IsBackground = true;
 			thread.SetApartmentState(ApartmentState.STA);
 			thread.Start();
 
