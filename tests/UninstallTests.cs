@@ -35,6 +35,16 @@ namespace Setup.Tests
 		}
 
 		[Fact]
+		public void UninstallWithoutTheKeyReturns()
+		{
+			List<string> shown = new List<string>();
+
+			Assert.Equal("true", RunAnswering(() => new AMUninst.InstallClass().UnInstall(RegRoot, RegBackupRoot), shown));
+
+			Assert.Empty(shown);
+		}
+
+		[Fact]
 		public void UninstallOnCrmServerRunsWorkflowConfigFirst()
 		{
 			Registry.LocalMachine.CreateSubKey(CrmKey).Close();

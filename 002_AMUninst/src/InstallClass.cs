@@ -59,6 +59,11 @@ public class InstallClass
 		public string UnInstall(string inRegRoot, string inRegBackupRoot)
 		{
 			RegistryKey rk = Registry.LocalMachine.OpenSubKey(inRegRoot);
+			// Without the key, as after an earlier uninstall, the install folder is unknown: nothing is removed
+			if (null == rk)
+			{
+				return "true";
+			}
 			// GetValue returns object; a missing value concatenates as empty, giving a relative
 			// "uninstall.log" in the working directory.
 			this.is_debugfile = rk.GetValue("path") + "uninstall.log";
