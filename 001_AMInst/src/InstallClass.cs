@@ -178,6 +178,7 @@ namespace AMInst
 				if (regkey==null) throw new System.Security.SecurityException();
 				regkey.SetValue("test","user has access");
 				regkey.DeleteValue("test");
+				regkey.Close();
 			}
 			catch (System.Security.SecurityException)
 			{
@@ -310,6 +311,7 @@ namespace AMInst
 					if(mscrmKey != null)
 					{
 						f_debug("Upgrade install");
+						mscrmKey.Close();
 						strAssemblyPath = ALVORIA.ConfigurationManagement.RegistryController.ReadRegistryKeyLM("path", regBackupRoot) + "\\";							
 						f_debug("Upgrade install assemblyPath" + strAssemblyPath);
 					}
@@ -324,6 +326,8 @@ namespace AMInst
 			f_debug("Setup Registry");
 			RegistryKey regALVORIA = Registry.LocalMachine.OpenSubKey(@"software\alvoria edv-systeme\crmmailmerge"); 
 			RegistryKey mscrmKeyTMP =  Registry.LocalMachine.OpenSubKey("Software\\Microsoft\\MSCRM");
+			if (regALVORIA!=null) regALVORIA.Close();
+			if (mscrmKeyTMP!=null) mscrmKeyTMP.Close();
 			bool isLoginOk = false;
 
 			// Setup EventLog
@@ -356,6 +360,7 @@ namespace AMInst
 						}
 						f_debug("Install regKey created");
 					}
+					mscrmKey.Close();
 				}
 				catch (Exception ex1)
 				{
