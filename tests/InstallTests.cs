@@ -74,6 +74,22 @@ namespace Setup.Tests
 		}
 
 		[Fact]
+		public void UserWithoutRegistryAccessIsRefused()
+		{
+			Directory.CreateDirectory(DataFolder);
+			Process.Start("chmod", "777 " + DataFolder + " " + InstallDir).WaitForExit();
+			List<string> shown = new List<string>();
+
+			Install("", shown, Login("nobody", "x", ""), Ok, Cancel, Ok);
+
+			// Mono's registry refuses the write when the key is closed, as an UnauthorizedAccessException
+			Assert.Equal("LoginForm", shown[0]);
+			Assert.StartsWith("An unexpected error occured. Access to the path", shown[1]);
+			Assert.Equal("LoginForm", shown[2]);
+			Assert.False(File.Exists(DataFolder + "settings.dat"));
+		}
+
+		[Fact]
 		public void UpgradeTakesThePathOfTheBackupKeyWithoutLogin()
 		{
 			Registry.LocalMachine.CreateSubKey(RegBackupRoot).SetValue("path", "/opt/automerge-old");

@@ -168,7 +168,6 @@ namespace AMInst
 			finally
 			{
 				if (sw!=null) sw.Close();
-				impersonatedUser.Undo();
 			}
 
 			RegistryKey regkey;
@@ -192,6 +191,7 @@ namespace AMInst
 				impersonatedUser.Undo();
 				return false;
 			}
+			impersonatedUser.Undo();
 			return true;
 		}
 
