@@ -216,7 +216,7 @@ namespace AMInst
 
 				foreach(ManagementObject service in interrogator.Get())
 				{
-					if(((string)service["state"]).ToLower() != "started")
+					if(((string)service["state"]).ToLower() != "running")
 					{
 						this.f_debug("WFConfig StartService starting service");
 						service.InvokeMethod(observer, "StartService", null);
