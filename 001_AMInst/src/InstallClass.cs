@@ -26,7 +26,7 @@ namespace AMInst
 				FileStream stream = null;
 				if (ab_create)
 				{
-					File.Delete("debug.log");
+					File.Delete(is_debugfile);
 					stream = new FileStream(is_debugfile, FileMode.Create);
 				}
 				else

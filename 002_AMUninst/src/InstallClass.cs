@@ -30,7 +30,7 @@ public class InstallClass
 			System.IO.FileStream			lfs_1 = null;
 			if (ab_create) 
 			{
-				System.IO.File.Delete( "debug.log");
+				System.IO.File.Delete(is_debugfile);
 				lfs_1 = new System.IO.FileStream(is_debugfile, System.IO.FileMode.Create);
 			}
 
