@@ -110,6 +110,7 @@ public class InstallClass
 					{
 						System.Threading.Thread.Sleep(200);
 					}
+					p.Close();
 					this.f_debug("Installer Uninstall workflowconfig is ready");   
 				}
 
