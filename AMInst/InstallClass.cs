@@ -106,9 +106,7 @@ namespace AMInst
 
 		private bool HasUserAccess(string user, string pwd, string domain,  string installPath, string regKeyPath)
 		{
-			WindowsImpersonationContext impersonatedUser = null;
-			
-			impersonatedUser = NetworkSecurity.ImpersonateUser(domain,
+			WindowsImpersonationContext impersonatedUser = NetworkSecurity.ImpersonateUser(domain,
 				user,pwd,LogonType.LOGON32_LOGON_INTERACTIVE, 
 				LogonProvider.LOGON32_PROVIDER_DEFAULT);
 
@@ -303,11 +301,10 @@ namespace AMInst
 			{
 				if (isMajorUpgrade.ToLower() == "true" || isMajorUpgrade.ToLower() == "yes")
 				{
-					string regKey = regRoot;
-					regBackupRoot = regKey;
+					regBackupRoot = regRoot;
 					RegistryKey mscrmKey;
 					
-					mscrmKey = Registry.LocalMachine.OpenSubKey(regKey);
+					mscrmKey = Registry.LocalMachine.OpenSubKey(regRoot);
 					if(mscrmKey != null)
 					{
 						f_debug("Upgrade install");
@@ -339,17 +336,14 @@ namespace AMInst
 				log.WriteEntry("Installing AutoMerge for MS CRM 3", EventLogEntryType.Information);
 				log.Close();
 
-				string installDir = strAssemblyPath;
-				installDir = installDir.Replace(@"\AutoMerge.exe".ToLower(),"");
+				string installDir = strAssemblyPath.Replace(@"\AutoMerge.exe".ToLower(),"");
 				f_debug("Installer Install started to directory: " + installDir);
 				// Write the path to the registry
-				string regKey = regRoot;
-				
 				try
 				{					
 					RegistryKey mscrmKey;
-					mscrmKey = Registry.LocalMachine.CreateSubKey(regKey);							
-					f_debug("Installer Install create regkey: " + regKey);
+					mscrmKey = Registry.LocalMachine.CreateSubKey(regRoot);							
+					f_debug("Installer Install create regkey: " + regRoot);
 					if(installDir.Length > 0)
 					{
 						mscrmKey.SetValue("path", installDir);
@@ -413,7 +407,7 @@ namespace AMInst
 							isLoginOk=true;
 						}
 					}
-					while(!HasUserAccess(loginform.tbUser.Text,loginform.tbPassword.Text, loginform.tbDomain.Text, installDir, regKey));
+					while(!HasUserAccess(loginform.tbUser.Text,loginform.tbPassword.Text, loginform.tbDomain.Text, installDir, regRoot));
 
 					f_debug("user access established");
 					if(isLoginOk == true)

@@ -63,11 +63,8 @@ namespace AMInst
 
 			try
 			{				
-				IntPtr tokenHandle = new IntPtr(0);
-				IntPtr dupeTokenHandle = new IntPtr(0);
-
-				tokenHandle = IntPtr.Zero;
-				dupeTokenHandle = IntPtr.Zero;	
+				IntPtr tokenHandle = IntPtr.Zero;
+				IntPtr dupeTokenHandle = IntPtr.Zero;
 
 				bool returnValue = SecuUtil32.LogonUser(strLogin, strDomain,
 					strPwd, (int)logonType, (int)logonProvider,ref tokenHandle);
@@ -88,9 +85,7 @@ namespace AMInst
 				}
 
 				WindowsIdentity tempWindowsIdentity = new WindowsIdentity(dupeTokenHandle);
-				WindowsImpersonationContext impersonationContext = tempWindowsIdentity.Impersonate();
-
-				return impersonationContext;
+				return tempWindowsIdentity.Impersonate();
 			}
 			catch (Exception ex) 
 			{

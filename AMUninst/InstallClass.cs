@@ -114,13 +114,12 @@ public class InstallClass
 					this.f_debug("Installer Uninstall workflowconfig is ready");   
 				}
 
-				string delRootKey = inRegRoot;
 				// A failed key delete is logged but does not stop the data folder from being
 				// removed.
 				try 
 				{
 					this.f_debug("Installer Uninstall delete regkey");
-					Registry.LocalMachine.DeleteSubKeyTree(delRootKey);
+					Registry.LocalMachine.DeleteSubKeyTree(inRegRoot);
 				}
 				catch  (Exception ex)
 				{
