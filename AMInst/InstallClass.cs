@@ -413,17 +413,17 @@ namespace AMInst
 					if(isLoginOk == true)
 					{
 						// Create Settings-File for User
-						StreamWriter sr  = File.CreateText( strUserPath + "settings.dat");							
+						StreamWriter sw  = File.CreateText( strUserPath + "settings.dat");							
 						f_debug("Installer Install create settingsfile: " + strUserPath + "settings.dat");
 						f_debug("Installer Install credentials: " + loginform.tbDomain.Text + "\\" + loginform.tbUser.Text);
 						f_debug("Installer Install login " + loginform.tbUser.Text);
 						
 						Crypting crypt = new Crypting();
 						
-						sr.WriteLine(loginform.tbUser.Text);
-						sr.WriteLine(crypt.Encrypt(loginform.tbPassword.Text, "ENCRYPTION_PASSWORD_PLACEHOLDER"));
-						sr.WriteLine(loginform.tbDomain.Text);						
-						sr.Close();
+						sw.WriteLine(loginform.tbUser.Text);
+						sw.WriteLine(crypt.Encrypt(loginform.tbPassword.Text, "ENCRYPTION_PASSWORD_PLACEHOLDER"));
+						sw.WriteLine(loginform.tbDomain.Text);						
+						sw.Close();
 						f_debug("Installer Install stream closed");
 						f_debug("Installer Install end");
 					}
