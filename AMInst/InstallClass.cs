@@ -302,13 +302,13 @@ namespace AMInst
 				if (isMajorUpgrade.ToLower() == "true" || isMajorUpgrade.ToLower() == "yes")
 				{
 					regBackupRoot = regRoot;
-					RegistryKey mscrmKey;
+					RegistryKey regRootKey;
 					
-					mscrmKey = Registry.LocalMachine.OpenSubKey(regRoot);
-					if(mscrmKey != null)
+					regRootKey = Registry.LocalMachine.OpenSubKey(regRoot);
+					if(regRootKey != null)
 					{
 						f_debug("Upgrade install");
-						mscrmKey.Close();
+						regRootKey.Close();
 						strAssemblyPath = ALVORIA.ConfigurationManagement.RegistryController.ReadRegistryKeyLM("path", regBackupRoot) + "\\";							
 						f_debug("Upgrade install assemblyPath" + strAssemblyPath);
 					}
@@ -341,20 +341,20 @@ namespace AMInst
 				// Write the path to the registry
 				try
 				{					
-					RegistryKey mscrmKey;
-					mscrmKey = Registry.LocalMachine.CreateSubKey(regRoot);							
+					RegistryKey regRootKey;
+					regRootKey = Registry.LocalMachine.CreateSubKey(regRoot);							
 					f_debug("Installer Install create regkey: " + regRoot);
 					if(installDir.Length > 0)
 					{
-						mscrmKey.SetValue("path", installDir);
-						string debug = (string)mscrmKey.GetValue("debug", "NOTFOUND");
+						regRootKey.SetValue("path", installDir);
+						string debug = (string)regRootKey.GetValue("debug", "NOTFOUND");
 						if(debug == "NOTFOUND")
 						{
-							mscrmKey.SetValue("debug", "false");
+							regRootKey.SetValue("debug", "false");
 						}
 						f_debug("Install regKey created");
 					}
-					mscrmKey.Close();
+					regRootKey.Close();
 				}
 				catch (Exception ex1)
 				{
